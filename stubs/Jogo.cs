@@ -12,8 +12,6 @@ using UnityEngine;
 
 public struct Vector2i
 {
-    public int x;
-    public int y;
 }
 
 public class ItemDrop : MonoBehaviour

@@ -219,7 +219,9 @@ public class Trabalhos
         p.Rodar("peca OneHandedWeapon Espada Fire=5", "peca OneHandedWeapon Machado Fire=30");
         p.Fundir("Machado", "Espada");
         File.WriteAllText(Partida.Cfg, File.ReadAllText(Partida.Cfg).Replace("Ligado = true", "Ligado = false"));
-        string tela = p.Rodar("recarregar", "dica 1", "bolsa", "tecla F7");
-        Assert.Equal("Espada  q1\nDano: Fire 5\n1. Espada  q1 (OneHandedWeapon); registro: 30|0|0|0|0||||0|0|0||0\nEfeitos: nenhum\n(janela fechada)\n", tela);
+        // The window, open until now, is forced closed and does not open again.
+        string tela = p.Rodar("recarregar", "dica 1", "bolsa", "quadro", "tecla F7");
+        Assert.Equal("Espada  q1\nDano: Fire 5\n1. Espada  q1 (OneHandedWeapon); registro: 30|0|0|0|0||||0|0|0||0\nEfeitos: nenhum\n(janela fechada)\n(janela fechada)\n", tela);
+        Assert.False(Plugin.Aberto);
     }
 }
