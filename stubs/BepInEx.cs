@@ -14,20 +14,19 @@ using UnityEngine;
 namespace BepInEx
 {
     /// <summary>
-    /// Names a plug-in. The GUID names its config file, and the name prefixes its log lines.
+    /// Names a plug-in. The GUID names its config file, and the name prefixes its log lines; the
+    /// version is not read.
     /// </summary>
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
         public string GUID;
         public string Name;
-        public string Version;
 
         public BepInPlugin(string guid, string nome, string versao)
         {
             GUID = guid;
             Name = nome;
-            Version = versao;
         }
     }
 
