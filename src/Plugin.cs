@@ -738,9 +738,10 @@ namespace FundeAtributo
             {
                 StatusEffect efeito = AcharEfeito(queria[i]);
                 if (efeito == null) continue;
-                if (!man.HaveStatusEffect(efeito)) man.AddStatusEffect(efeito, false);
-                // The name is tracked even when the effect was already active from another source,
-                // so it counts as added here from then on.
+                // An effect already active, from an earlier pass or another source, is left as it
+                // is. Only one added here is tracked, so another source's effect is never taken off.
+                if (man.HaveStatusEffect(efeito)) continue;
+                man.AddStatusEffect(efeito, false);
                 if (!EfeitosLigados.Contains(queria[i])) EfeitosLigados.Add(queria[i]);
             }
         }
@@ -1457,8 +1458,8 @@ namespace FundeAtributo
             /// </summary>
             private static void Postfix(Humanoid __instance)
             {
-                // Only Plugin.Inst and the local player are checked here, not Ligado.
-                if (Plugin.Inst == null || __instance != Player.m_localPlayer) return;
+                // Like Update, nothing is added while the feature is off.
+                if (Plugin.Inst == null || !Plugin.Inst.Ligado.Value || __instance != Player.m_localPlayer) return;
                 ManterEfeitos(Player.m_localPlayer);
             }
         }
