@@ -442,9 +442,8 @@ namespace FundeAtributo
         /// </summary>
         private static string Nome(ItemDrop.ItemData item)
         {
-            string nome = item.m_shared.m_name;
-            string texto = nome;
-            if (Localization.instance != null) texto = Localization.instance.Localize(nome);
+            string texto = item.m_shared.m_name;
+            if (Localization.instance != null) texto = Localization.instance.Localize(texto);
             // The quality suffix tells apart otherwise identical names in the list and messages.
             return texto + "  q" + item.m_quality;
         }
@@ -816,7 +815,7 @@ namespace FundeAtributo
             // Returning "display,prefab" puts both names into the comma list, and either one
             // resolves to the same effect in AcharEfeito.
             if (nomeComum != "" && nomePrefab != "" && nomeComum != nomePrefab)
-                return string.Concat(nomeComum, ",", nomePrefab);
+                return nomeComum + "," + nomePrefab;
             if (nomeComum != "") return nomeComum;
             return nomePrefab;
         }
