@@ -1320,10 +1320,10 @@ namespace FundeAtributo
                         // Fire=Resistant present, "Fire=Immune,Pierce=SlightlyResistant" adds both
                         // entries, and extras becomes 2.
                         if (Forca(mod) <= Forca(ModNaLista(item, tipo))) continue;
-                        HitData.DamageModPair par2 = new HitData.DamageModPair();
-                        par2.m_type = tipo;
-                        par2.m_modifier = mod;
-                        item.m_shared.m_damageModifiers.Add(par2);
+                        HitData.DamageModPair novoPar = new HitData.DamageModPair();
+                        novoPar.m_type = tipo;
+                        novoPar.m_modifier = mod;
+                        item.m_shared.m_damageModifiers.Add(novoPar);
                         extras++;
                     }
                     catch { }
